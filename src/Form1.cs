@@ -34,9 +34,10 @@ namespace DaldeFen
 
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
-            int num = CommonInterface.CloseDevice();
+            int num;
             if (IsCloseForm)
             {
+                notifyIcon1.Visible = false;
                 num = CommonInterface.CloseDevice();
                 string str = "{\"SdtReadCard ret\":\"" + num.ToString() + "\"}";
                 Console.WriteLine("responseString5:" + str);
@@ -66,31 +67,34 @@ namespace DaldeFen
             Console.WriteLine("OpenDeviceValue0 ret:" + OpenDeviceValue);
             if (OpenDeviceValue > 0)
             {
-                try
+                ThreadPool.QueueUserWorkItem(delegate
                 {
                     try
                     {
-                        while (!IsCloseForm)
+                        try
                         {
-                            if (!bInProcessHttpClient)
+                            while (!IsCloseForm)
                             {
-                                HttpListenerContext state = listener.GetContext();
-                                ThreadPool.QueueUserWorkItem(ProcessHttpClient, state);
+                                if (!bInProcessHttpClient)
+                                {
+                                    HttpListenerContext state = listener.GetContext();
+                                    ThreadPool.QueueUserWorkItem(ProcessHttpClient, state);
+                                }
                             }
                         }
+                        catch (Exception exception)
+                        {
+                            Console.WriteLine(exception.Message);
+                        }
                     }
-                    catch (Exception exception)
+                    finally
                     {
-                        Console.WriteLine(exception.Message);
+                        listener.Stop();
+                        int num = CommonInterface.CloseDevice();
+                        string str2 = "{\"SdtReadCard ret\":\"" + num.ToString() + "\"}";
+                        Console.WriteLine("responseString5:" + str2);
                     }
-                }
-                finally
-                {
-                    listener.Stop();
-                    int num = CommonInterface.CloseDevice();
-                    string str2 = "{\"SdtReadCard ret\":\"" + num.ToString() + "\"}";
-                    Console.WriteLine("responseString5:" + str2);
-                }
+                });
             }
             else if (MessageBox.Show("打开读卡器失败，请确认设备已正确连接！", "提示", MessageBoxButtons.OK) == DialogResult.OK)
             {
@@ -101,7 +105,6 @@ namespace DaldeFen
                 Close();
             }
             Hide();
-            ShowInTaskbar = false;
         }
 
         public Form1()
@@ -150,6 +153,7 @@ namespace DaldeFen
             base.MaximizeBox = false;
             base.MinimizeBox = false;
             base.Name = "Form1";
+            base.ShowInTaskbar = false;
             base.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "示例CYSALOR读卡器服务V1.0.0.1";
             base.FormClosing += new FormClosingEventHandler(this.Form1_FormClosing);
