@@ -41,8 +41,9 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     char line[4096], copy[4096];
     const char *found = deVal ? deVal : "";
     int inSection = 0, n;
-    FILE *f = fopen(filePath, "r");
+    FILE *f;
     if (size <= 0) return 0;
+    f = fopen(filePath, "r");
     while (f && fgets(line, sizeof line, f)) {
         char *name, *value;
         strcpy(copy, line);
