@@ -78,6 +78,7 @@ namespace DaldeFen
                                 if (!bInProcessHttpClient)
                                 {
                                     HttpListenerContext state = listener.GetContext();
+                                    bInProcessHttpClient = true;
                                     ThreadPool.QueueUserWorkItem(ProcessHttpClient, state);
                                 }
                             }
@@ -204,8 +205,12 @@ namespace DaldeFen
             response.ContentType = "text/html;charset=UTF-8";
             response.ContentEncoding = Encoding.UTF8;
             response.AppendHeader("Content-Type", "text/html;charset=UTF-8");
-            response.AppendHeader("Access-Control-Allow-Credentials", "true");
-            response.AppendHeader("Access-control-allow-Origin", "*");
+            string origin = request.Headers["Origin"];
+            if (string.Equals(origin, GetValue("netParam", "origin")))
+            {
+                response.AppendHeader("Access-Control-Allow-Credentials", "true");
+                response.AppendHeader("Access-control-allow-Origin", origin);
+            }
             string portType = "AUTO";
             string portPara = "";
             string extendPara = "";
@@ -308,7 +313,7 @@ namespace DaldeFen
                                         break;
                                     }
                                 }
-                                if (num > 2)
+                                if (num > 4)
                                 {
                                     str = "{\"retcode\":\"0\",\"retmsg\":\"设备已断开\"}";
                                 }
@@ -335,6 +340,14 @@ namespace DaldeFen
             {
                 string str5 = "{\"SdtReadCard Exception\":\"" + exception.ToString() + "\"}";
                 Console.WriteLine("responseString4:" + str5);
+                try
+                {
+                    response.Close(Encoding.UTF8.GetBytes("{\"retcode\":\"0\",\"retmsg\":\"读卡失败\" }"), false);
+                }
+                catch (Exception)
+                {
+                    response.Abort();
+                }
                 bInProcessHttpClient = false;
             }
         }

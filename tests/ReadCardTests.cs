@@ -8,16 +8,19 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
 namespace DaldeFen.Tests
 {
     // The built program as a user starts it: DaldeFen.exe beside this test, its 100UServer.ini naming a free
-    // port, and a reader folder of its own (see stubs/CommonInterface.c) holding a SAM id.
+    // port and the one page that may read its answers in a browser, and a reader folder of its own (see
+    // stubs/CommonInterface.c) holding a SAM id.
     public sealed class RunningProgram : IDisposable
     {
         public const string SamId = "05.01-20101215-0011223344";
+        public const string Page = "http://localhost:8080";
         public readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Reader = Path.Combine(Path.GetTempPath(), "reader-" + Guid.NewGuid().ToString("N"));
         public readonly string Url;
@@ -25,11 +28,8 @@ namespace DaldeFen.Tests
 
         public RunningProgram()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            File.WriteAllText(Path.Combine(Dir, "100UServer.ini"), "[netParam]\nport=" + port + "\n");
+            int port = FreePort();
+            File.WriteAllText(Path.Combine(Dir, "100UServer.ini"), "[netParam]\nport=" + port + "\norigin=" + Page + "\n");
             Url = "http://127.0.0.1:" + port + "/ReadCard/";
             Directory.CreateDirectory(Reader);
             File.WriteAllText(Path.Combine(Reader, "samid"), SamId + "-9876543210\n");
@@ -50,9 +50,18 @@ namespace DaldeFen.Tests
             }
         }
 
-        public Dictionary<string, string> Read()
+        public static int FreePort()
         {
-            string json = new WebClient { Encoding = Encoding.UTF8 }.DownloadString(Url);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        public Dictionary<string, string> Read(string url = null)
+        {
+            string json = new WebClient { Encoding = Encoding.UTF8 }.DownloadString(url ?? Url);
             return new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(json);
         }
 
@@ -133,16 +142,70 @@ namespace DaldeFen.Tests
         }
 
         [Fact]
+        public void ACardWithoutItsPhotoFailsWithAnAnswer()
+        {
+            File.WriteAllText(Card, string.Join(":", Record("J"), 0, 14) + "\n");
+            var expected = new Dictionary<string, string> { { "retcode", "0" }, { "retmsg", "读卡失败" } };
+            Assert.Equal(expected, program.Read());
+        }
+
+        // Two reads sent together while the reader is unplugged are served one after the other: the second
+        // starts only once the first has answered, so it finds the reader plugged back.
+        [Fact]
         public void UnpluggedReaderIsReportedAndReadsWorkOncePluggedBack()
         {
             File.WriteAllText(Card, string.Join(":", Record("J")) + "\n");
             string unplugged = program.Reader + "-unplugged";
             Directory.Move(program.Reader, unplugged);
-            var expected = new Dictionary<string, string> { { "retcode", "0" }, { "retmsg", "设备已断开" } };
-            Assert.Equal(expected, program.Read());
-
+            var reads = new[] { Task.Run(() => program.Read()), Task.Run(() => program.Read()) };
+            int first = Task.WaitAny(reads);
             Directory.Move(unplugged, program.Reader);
-            Assert.Equal("读卡成功", program.Read()["retmsg"]);
+            var expected = new Dictionary<string, string> { { "retcode", "0" }, { "retmsg", "设备已断开" } };
+            Assert.Equal(expected, reads[first].Result);
+            Assert.Equal("读卡成功", reads[1 - first].Result["retmsg"]);
+        }
+
+        [Fact]
+        public void OnlyTheSetPageMayReadAnswersInABrowser()
+        {
+            File.Delete(Card);
+            string AllowedOrigin(string page)
+            {
+                var client = new WebClient();
+                client.Headers["Origin"] = page;
+                client.DownloadString(program.Url);
+                return client.ResponseHeaders["Access-Control-Allow-Origin"];
+            }
+            Assert.Null(AllowedOrigin("http://example.com"));
+            Assert.Equal(RunningProgram.Page, AllowedOrigin(RunningProgram.Page));
+        }
+
+        // The window runs in a domain of its own, whose folder ends with a separator as the program's does,
+        // so that the settings path that its loading sets stays out of SettingsTests.
+        [Fact]
+        public void TheWindowLoadsAndLeavesItsThreadFreeWhileTheServiceRuns()
+        {
+            File.WriteAllText(Card, string.Join(":", Record("J")) + "\n");
+            int port = RunningProgram.FreePort();
+            File.WriteAllText(Path.Combine(program.Dir, "100UServer.ini"), "[netParam]\nport=" + port + "\norigin=" + RunningProgram.Page + "\n");
+            Environment.SetEnvironmentVariable("CARD_READER", program.Reader);
+            AppDomain window = AppDomain.CreateDomain("window", null, new AppDomainSetup { ApplicationBase = program.Dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar });
+            window.DoCallBack(ShowWindow);
+            Assert.True((bool)window.GetData("loaded"));
+            Assert.Equal("读卡成功", program.Read("http://127.0.0.1:" + port + "/ReadCard/")["retmsg"]);
+        }
+
+        private static void ShowWindow()
+        {
+            var loaded = new ManualResetEvent(false);
+            var thread = new Thread(() =>
+            {
+                var form = new Form1();
+                form.Load += delegate { loaded.Set(); };
+                System.Windows.Forms.Application.Run(form);
+            }) { IsBackground = true };
+            thread.Start();
+            AppDomain.CurrentDomain.SetData("loaded", loaded.WaitOne(10000));
         }
     }
 
