@@ -29,8 +29,7 @@ namespace DaldeFen.Tests
         public RunningProgram()
         {
             int port = FreePort();
-            File.WriteAllText(Path.Combine(Dir, "100UServer.ini"), "[netParam]\nport=" + port + "\norigin=" + Page + "\n");
-            Url = "http://127.0.0.1:" + port + "/ReadCard/";
+            Url = WriteSettings(port);
             Directory.CreateDirectory(Reader);
             File.WriteAllText(Path.Combine(Reader, "samid"), SamId + "-9876543210\n");
             var start = new ProcessStartInfo("mono", "DaldeFen.exe") { WorkingDirectory = Dir, UseShellExecute = false };
@@ -57,6 +56,14 @@ namespace DaldeFen.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             return port;
+        }
+
+        // Writes the 100UServer.ini that the program beside this test reads when it starts, and gives the
+        // address it then serves.
+        public string WriteSettings(int port)
+        {
+            File.WriteAllText(Path.Combine(Dir, "100UServer.ini"), "[netParam]\nport=" + port + "\norigin=" + Page + "\n");
+            return "http://127.0.0.1:" + port + "/ReadCard/";
         }
 
         public Dictionary<string, string> Read(string url = null)
@@ -186,13 +193,12 @@ namespace DaldeFen.Tests
         public void TheWindowLoadsAndLeavesItsThreadFreeWhileTheServiceRuns()
         {
             File.WriteAllText(Card, string.Join(":", Record("J")) + "\n");
-            int port = RunningProgram.FreePort();
-            File.WriteAllText(Path.Combine(program.Dir, "100UServer.ini"), "[netParam]\nport=" + port + "\norigin=" + RunningProgram.Page + "\n");
+            string url = program.WriteSettings(RunningProgram.FreePort());
             Environment.SetEnvironmentVariable("CARD_READER", program.Reader);
             AppDomain window = AppDomain.CreateDomain("window", null, new AppDomainSetup { ApplicationBase = program.Dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar });
             window.DoCallBack(ShowWindow);
             Assert.True((bool)window.GetData("loaded"));
-            Assert.Equal("读卡成功", program.Read("http://127.0.0.1:" + port + "/ReadCard/")["retmsg"]);
+            Assert.Equal("读卡成功", program.Read(url)["retmsg"]);
         }
 
         private static void ShowWindow()
