@@ -34,13 +34,12 @@ namespace DaldeFen
 
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
-            int num;
             if (IsCloseForm)
             {
                 notifyIcon1.Visible = false;
-                num = CommonInterface.CloseDevice();
-                string str = "{\"SdtReadCard ret\":\"" + num.ToString() + "\"}";
-                Console.WriteLine("responseString5:" + str);
+                int ret = CommonInterface.CloseDevice();
+                string responseString = "{\"SdtReadCard ret\":\"" + ret.ToString() + "\"}";
+                Console.WriteLine("responseString5:" + responseString);
                 base.OnClosing(e);
             }
             else
@@ -55,9 +54,9 @@ namespace DaldeFen
             ExePath = AppDomain.CurrentDomain.BaseDirectory;
             HttpListener listener = new HttpListener();
             listener.AuthenticationSchemes = AuthenticationSchemes.Anonymous;
-            string value = GetValue("netParam", "port");
-            Console.WriteLine("port is:" + value);
-            listener.Prefixes.Add("http://127.0.0.1:" + value + "/ReadCard/");
+            string port = GetValue("netParam", "port");
+            Console.WriteLine("port is:" + port);
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/ReadCard/");
             listener.Start();
             Console.WriteLine("Listernning ...");
             string portType = "AUTO";
@@ -77,9 +76,9 @@ namespace DaldeFen
                             {
                                 if (!bInProcessHttpClient)
                                 {
-                                    HttpListenerContext state = listener.GetContext();
+                                    HttpListenerContext context = listener.GetContext();
                                     bInProcessHttpClient = true;
-                                    ThreadPool.QueueUserWorkItem(ProcessHttpClient, state);
+                                    ThreadPool.QueueUserWorkItem(ProcessHttpClient, context);
                                 }
                             }
                         }
@@ -91,18 +90,18 @@ namespace DaldeFen
                     finally
                     {
                         listener.Stop();
-                        int num = CommonInterface.CloseDevice();
-                        string str2 = "{\"SdtReadCard ret\":\"" + num.ToString() + "\"}";
-                        Console.WriteLine("responseString5:" + str2);
+                        int ret = CommonInterface.CloseDevice();
+                        string responseString = "{\"SdtReadCard ret\":\"" + ret.ToString() + "\"}";
+                        Console.WriteLine("responseString5:" + responseString);
                     }
                 });
             }
             else if (MessageBox.Show("打开读卡器失败，请确认设备已正确连接！", "提示", MessageBoxButtons.OK) == DialogResult.OK)
             {
                 IsCloseForm = true;
-                int num2 = CommonInterface.CloseDevice();
-                string str3 = "{\"SdtReadCard ret\":\"" + num2.ToString() + "\"}";
-                Console.WriteLine("responseString5:" + str3);
+                int ret = CommonInterface.CloseDevice();
+                string responseString = "{\"SdtReadCard ret\":\"" + ret.ToString() + "\"}";
+                Console.WriteLine("responseString5:" + responseString);
                 Close();
             }
             Hide();
@@ -180,9 +179,9 @@ namespace DaldeFen
             if (MessageBox.Show("   退出后可能无法读取二代证！", "", MessageBoxButtons.OKCancel) == DialogResult.OK)
             {
                 this.IsCloseForm = true;
-                int num = CommonInterface.CloseDevice();
-                string str = "{\"SdtReadCard ret\":\"" + num.ToString() + "\"}";
-                Console.WriteLine("responseString5:" + str);
+                int ret = CommonInterface.CloseDevice();
+                string responseString = "{\"SdtReadCard ret\":\"" + ret.ToString() + "\"}";
+                Console.WriteLine("responseString5:" + responseString);
                 base.Close();
             }
         }
@@ -200,7 +199,7 @@ namespace DaldeFen
             HttpListenerContext context = obj as HttpListenerContext;
             HttpListenerRequest request = context.Request;
             HttpListenerResponse response = context.Response;
-            string str = "{\"retcode\":\"0\",\"retmsg\":\"读卡失败\" }";
+            string responseString = "{\"retcode\":\"0\",\"retmsg\":\"读卡失败\" }";
             response.StatusCode = 200;
             response.ContentType = "text/html;charset=UTF-8";
             response.ContentEncoding = Encoding.UTF8;
@@ -217,8 +216,8 @@ namespace DaldeFen
             Console.WriteLine("OpenDeviceValue0 is:" + OpenDeviceValue);
             if ((OpenDeviceValue == 0) || (OpenDeviceValue < 0))
             {
-                int num = 0;
-                while (num < 5)
+                int tries = 0;
+                while (tries < 5)
                 {
                     Thread.Sleep(0x3e8);
                     OpenDeviceValue = CommonInterface.OpenDevice(portType, portPara, extendPara);
@@ -227,7 +226,7 @@ namespace DaldeFen
                     {
                         break;
                     }
-                    num++;
+                    tries++;
                 }
             }
             try
@@ -244,49 +243,47 @@ namespace DaldeFen
                     var ret = 9999;
                     if (ret > 0)
                     {
-                        byte num4;
-                        byte num5;
-                        StringBuilder retVal = new StringBuilder(0x64000);
-                        num4 = 16;
-                        num5 = 1;
+                        StringBuilder idCardInfo = new StringBuilder(0x64000);
+                        byte cardType = 16;
+                        byte infoEncoding = 1;
                         if (SamId.Length == 0)
                         {
-                            StringBuilder builder3 = new StringBuilder(0x400);
-                            ret = CommonInterface.SdtSamGetIdStr(builder3);
+                            StringBuilder samIdStr = new StringBuilder(0x400);
+                            ret = CommonInterface.SdtSamGetIdStr(samIdStr);
                             Console.WriteLine("SdtSamGetIdStr ret:" + ret);
-                            SamId = builder3.ToString();
+                            SamId = samIdStr.ToString();
                             if (SamId.Length > 0)
                             {
                                 SamId = SamId.Substring(0, 0x19);
                             }
                         }
-                        ret = CommonInterface.SdtReadCard(num4, num5, retVal, 0);
+                        ret = CommonInterface.SdtReadCard(cardType, infoEncoding, idCardInfo, 0);
                         Console.WriteLine("IdReadCard ret:" + ret);
-                        Console.WriteLine("IdReadCard IdCardInfo:" + retVal);
+                        Console.WriteLine("IdReadCard IdCardInfo:" + idCardInfo);
                         if (ret == 0)
                         {
-                            string[] strArray = retVal.ToString().Split(new char[] { ':' });
-                            string str4 = "0";
-                            if (string.Equals(strArray[0], "J"))
+                            string[] fields = idCardInfo.ToString().Split(new char[] { ':' });
+                            string cardTypeCode = "0";
+                            if (string.Equals(fields[0], "J"))
                             {
-                                str4 = "1";
+                                cardTypeCode = "1";
                             }
-                            else if (string.Equals(strArray[0], "I"))
+                            else if (string.Equals(fields[0], "I"))
                             {
-                                str4 = "2";
+                                cardTypeCode = "2";
                             }
-                            str = "{\"retcode\":\"1\",\"retmsg\":\"读卡成功\",\"SamId\":\"" + SamId + "\",\"CardType\":\"" + str4 + "\",\"name\":\"" + strArray[1] + "\",\"EngName\":\"" + strArray[2] + "\",\"sex\":\"" + strArray[3] + "\",\"nation\":\"" + strArray[5] + "\",\"born\":\"" + strArray[7] + "\",\"address\":\"" + strArray[8] + "\",\"cardno\":\"" + strArray[9] + "\",\"police\":\"" + strArray[10] + "\",\"userlifeb\":\"" + strArray[11] + "\",\"userlifee\":\"" + strArray[12] + "\",\"PassID\":\"" + strArray[6] + "\",\"photobase64\":\"" + strArray[14] + "\",\"IssuesTimes\":\"" + strArray[13] + "\"}";
-                            if ((str != null) && (str.Length > 0))
+                            responseString = "{\"retcode\":\"1\",\"retmsg\":\"读卡成功\",\"SamId\":\"" + SamId + "\",\"CardType\":\"" + cardTypeCode + "\",\"name\":\"" + fields[1] + "\",\"EngName\":\"" + fields[2] + "\",\"sex\":\"" + fields[3] + "\",\"nation\":\"" + fields[5] + "\",\"born\":\"" + fields[7] + "\",\"address\":\"" + fields[8] + "\",\"cardno\":\"" + fields[9] + "\",\"police\":\"" + fields[10] + "\",\"userlifeb\":\"" + fields[11] + "\",\"userlifee\":\"" + fields[12] + "\",\"PassID\":\"" + fields[6] + "\",\"photobase64\":\"" + fields[14] + "\",\"IssuesTimes\":\"" + fields[13] + "\"}";
+                            if ((responseString != null) && (responseString.Length > 0))
                             {
-                                Console.WriteLine("responseString3:" + str);
+                                Console.WriteLine("responseString3:" + responseString);
                             }
                             else
                             {
                                 Console.WriteLine("Results is null");
                             }
-                            byte[] photo = Convert.FromBase64String(strArray[14]);
-                            MemoryStream stream2 = new MemoryStream(photo);
-                            Bitmap image = new Bitmap(stream2);
+                            byte[] photo = Convert.FromBase64String(fields[14]);
+                            MemoryStream photoStream = new MemoryStream(photo);
+                            Bitmap image = new Bitmap(photoStream);
                             image.Save(ExePath + "zp.bmp", System.Drawing.Imaging.ImageFormat.Bmp);
                             image.Save(ExePath + "zp.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
                             image.Dispose();
@@ -296,14 +293,14 @@ namespace DaldeFen
                             portType = "AUTO";
                             portPara = "";
                             extendPara = "";
-                            StringBuilder builder5 = new StringBuilder(0x400);
-                            ret = CommonInterface.SdtSamGetIdStr(builder5);
+                            StringBuilder samIdStr = new StringBuilder(0x400);
+                            ret = CommonInterface.SdtSamGetIdStr(samIdStr);
                             Console.WriteLine("SdtSamGetIdStr2 ret is:" + ret);
                             if (ret != 0)
                             {
                                 CommonInterface.CloseDevice();
-                                int num;
-                                for (num = 0; num < 5; num++)
+                                int tries;
+                                for (tries = 0; tries < 5; tries++)
                                 {
                                     Thread.Sleep(0x3e8);
                                     OpenDeviceValue = CommonInterface.OpenDevice(portType, portPara, extendPara);
@@ -313,22 +310,22 @@ namespace DaldeFen
                                         break;
                                     }
                                 }
-                                if (num > 4)
+                                if (tries > 4)
                                 {
-                                    str = "{\"retcode\":\"0\",\"retmsg\":\"设备已断开\"}";
+                                    responseString = "{\"retcode\":\"0\",\"retmsg\":\"设备已断开\"}";
                                 }
                             }
                             else
                             {
-                                str = "{\"retcode\":\"0\",\"retmsg\":\"读卡失败\",\"SamId\":\"" + SamId + "\"}";
+                                responseString = "{\"retcode\":\"0\",\"retmsg\":\"读卡失败\",\"SamId\":\"" + SamId + "\"}";
                             }
                         }
                     }
                     else
                     {
-                        str = "{\"retcode\":\"0\",\"retmsg\":\"读卡失败\",\"SamId\":\"" + SamId + "\"}";
+                        responseString = "{\"retcode\":\"0\",\"retmsg\":\"读卡失败\",\"SamId\":\"" + SamId + "\"}";
                     }
-                    byte[] buffer = Encoding.UTF8.GetBytes(str);
+                    byte[] buffer = Encoding.UTF8.GetBytes(responseString);
                     response.ContentLength64 = buffer.Length;
                     outputStream.Write(buffer, 0, buffer.Length);
                     outputStream.Close();
@@ -338,8 +335,8 @@ namespace DaldeFen
             }
             catch (Exception exception)
             {
-                string str5 = "{\"SdtReadCard Exception\":\"" + exception.ToString() + "\"}";
-                Console.WriteLine("responseString4:" + str5);
+                string exceptionString = "{\"SdtReadCard Exception\":\"" + exception.ToString() + "\"}";
+                Console.WriteLine("responseString4:" + exceptionString);
                 try
                 {
                     response.Close(Encoding.UTF8.GetBytes("{\"retcode\":\"0\",\"retmsg\":\"读卡失败\" }"), false);
