@@ -114,9 +114,9 @@ namespace DaldeFen
 
         public static string GetValue(string section, string key)
         {
-            StringBuilder retVal = new StringBuilder(0xff);
+            StringBuilder retVal = new StringBuilder(255);
             string filePath = ExePath + "100UServer.ini";
-            CommonInterface.GetPrivateProfileString(section, key, "配置文件不存在，未取到参数", retVal, 0xff, filePath);
+            CommonInterface.GetPrivateProfileString(section, key, "配置文件不存在，未取到参数", retVal, retVal.Capacity, filePath);
             return retVal.ToString();
         }
 
@@ -137,18 +137,18 @@ namespace DaldeFen
             this.notifyIcon1.MouseDoubleClick += new MouseEventHandler(this.notifyIcon1_MouseDoubleClick);
             this.contextMenuStrip1.Items.AddRange(new ToolStripItem[] { this.显示界面ToolStripMenuItem, this.退出程序ToolStripMenuItem });
             this.contextMenuStrip1.Name = "contextMenuStrip1";
-            this.contextMenuStrip1.Size = new Size(125, 0x30);
+            this.contextMenuStrip1.Size = new Size(125, 48);
             this.显示界面ToolStripMenuItem.Name = "显示界面ToolStripMenuItem";
-            this.显示界面ToolStripMenuItem.Size = new Size(0x7c, 0x16);
+            this.显示界面ToolStripMenuItem.Size = new Size(124, 22);
             this.显示界面ToolStripMenuItem.Text = "显示界面";
             this.显示界面ToolStripMenuItem.Click += new EventHandler(this.显示界面ToolStripMenuItem_Click);
             this.退出程序ToolStripMenuItem.Name = "退出程序ToolStripMenuItem";
-            this.退出程序ToolStripMenuItem.Size = new Size(0x7c, 0x16);
+            this.退出程序ToolStripMenuItem.Size = new Size(124, 22);
             this.退出程序ToolStripMenuItem.Text = "退出程序";
             this.退出程序ToolStripMenuItem.Click += new EventHandler(this.退出程序ToolStripMenuItem_Click);
             base.AutoScaleDimensions = new SizeF(6f, 12f);
             base.AutoScaleMode = AutoScaleMode.Font;
-            base.ClientSize = new Size(0x11c, 0x106);
+            base.ClientSize = new Size(284, 262);
             base.Icon = (Icon) resources.GetObject("$this.Icon");
             base.MaximizeBox = false;
             base.MinimizeBox = false;
@@ -219,7 +219,7 @@ namespace DaldeFen
                 int tries = 0;
                 while (tries < 5)
                 {
-                    Thread.Sleep(0x3e8);
+                    Thread.Sleep(1000);
                     OpenDeviceValue = CommonInterface.OpenDevice(portType, portPara, extendPara);
                     Console.WriteLine("OpenDeviceValue1 is:" + OpenDeviceValue);
                     if (OpenDeviceValue > 0)
@@ -243,18 +243,18 @@ namespace DaldeFen
                     var ret = 9999;
                     if (ret > 0)
                     {
-                        StringBuilder idCardInfo = new StringBuilder(0x64000);
+                        StringBuilder idCardInfo = new StringBuilder(409600);
                         byte cardType = 16;
                         byte infoEncoding = 1;
                         if (SamId.Length == 0)
                         {
-                            StringBuilder samIdStr = new StringBuilder(0x400);
+                            StringBuilder samIdStr = new StringBuilder(1024);
                             ret = CommonInterface.SdtSamGetIdStr(samIdStr);
                             Console.WriteLine("SdtSamGetIdStr ret:" + ret);
                             SamId = samIdStr.ToString();
                             if (SamId.Length > 0)
                             {
-                                SamId = SamId.Substring(0, 0x19);
+                                SamId = SamId.Substring(0, 25);
                             }
                         }
                         ret = CommonInterface.SdtReadCard(cardType, infoEncoding, idCardInfo, 0);
@@ -293,7 +293,7 @@ namespace DaldeFen
                             portType = "AUTO";
                             portPara = "";
                             extendPara = "";
-                            StringBuilder samIdStr = new StringBuilder(0x400);
+                            StringBuilder samIdStr = new StringBuilder(1024);
                             ret = CommonInterface.SdtSamGetIdStr(samIdStr);
                             Console.WriteLine("SdtSamGetIdStr2 ret is:" + ret);
                             if (ret != 0)
@@ -302,7 +302,7 @@ namespace DaldeFen
                                 int tries;
                                 for (tries = 0; tries < 5; tries++)
                                 {
-                                    Thread.Sleep(0x3e8);
+                                    Thread.Sleep(1000);
                                     OpenDeviceValue = CommonInterface.OpenDevice(portType, portPara, extendPara);
                                     Console.WriteLine("OpenDeviceValue2 is:" + OpenDeviceValue);
                                     if (OpenDeviceValue > 0)
