@@ -114,8 +114,8 @@ namespace DaldeFen.Tests
         [InlineData("", "0")]
         public void ReadsTheCardOnTheReaderAndSavesItsPhoto(string kind, string cardType)
         {
-            string[] f = Record(kind);
-            File.WriteAllText(Card, string.Join(":", f) + "\n");
+            string[] fields = Record(kind);
+            File.WriteAllText(Card, string.Join(":", fields) + "\n");
             string bmp = Path.Combine(program.Dir, "zp.bmp"), jpg = Path.Combine(program.Dir, "zp.jpg");
             File.Delete(bmp);
             File.Delete(jpg);
@@ -123,9 +123,9 @@ namespace DaldeFen.Tests
             var expected = new Dictionary<string, string>
             {
                 { "retcode", "1" }, { "retmsg", "读卡成功" }, { "SamId", RunningProgram.SamId }, { "CardType", cardType },
-                { "name", f[1] }, { "EngName", f[2] }, { "sex", f[3] }, { "nation", f[5] }, { "born", f[7] },
-                { "address", f[8] }, { "cardno", f[9] }, { "police", f[10] }, { "userlifeb", f[11] },
-                { "userlifee", f[12] }, { "PassID", f[6] }, { "photobase64", f[14] }, { "IssuesTimes", f[13] },
+                { "name", fields[1] }, { "EngName", fields[2] }, { "sex", fields[3] }, { "nation", fields[5] }, { "born", fields[7] },
+                { "address", fields[8] }, { "cardno", fields[9] }, { "police", fields[10] }, { "userlifeb", fields[11] },
+                { "userlifee", fields[12] }, { "PassID", fields[6] }, { "photobase64", fields[14] }, { "IssuesTimes", fields[13] },
             };
             Assert.Equal(expected, program.Read());
             foreach (string saved in new[] { bmp, jpg })
